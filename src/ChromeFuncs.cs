@@ -227,7 +227,7 @@ namespace Alnenix.SecureLockdown.Utilities
                 }
 
                 if (General.GetRegVal<bool>(regChromeOptsKey, "NoSavePasswords"))
-                    polFile.SetDWORDValue(strRegPolKeySuite, "PasswordManagerEnabled", 1);
+                    polFile.SetDWORDValue(strRegPolKeySuite, "PasswordManagerEnabled", 0);
 
                 if (General.GetRegVal<bool>(regChromeOptsKey, "NoChromeLogin"))
                     polFile.SetDWORDValue(strRegPolKeySuite, "SigninAllowed", 0);
@@ -800,7 +800,7 @@ namespace Alnenix.SecureLockdown.Utilities
             if (General.IsHKCURegkeyExist(@"SOFTWARE\Google\Chrome\StabilityMetrics"))
             {
                 RegistryKey insetRegKey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Google\Chrome\StabilityMetrics");
-                insetRegKey.SetValue("user_experience_metrics.stability.exited_cleanly", 0, RegistryValueKind.DWord);
+                insetRegKey.SetValue("user_experience_metrics.stability.exited_cleanly", 1, RegistryValueKind.DWord);
                 insetRegKey.Close();
             }
 
