@@ -9,6 +9,8 @@ namespace Alnenix.SecureLockdown.Utilities.Tests
     /// </summary>
     public class FlagsAndInfoTests : LockdownTestBase
     {
+        private static readonly string[] _appPathsKeys = new[] { @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\chrome.exe", @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\App Paths\chrome.exe" };
+
         [Fact]
         public void FlagsAreReadFromTheOptions()
         {
@@ -34,14 +36,14 @@ namespace Alnenix.SecureLockdown.Utilities.Tests
             Assert.Equal("not installed", ChromeFuncs.GetChromeInfo());
 
             string exePath = typeof(ChromeFuncs).Assembly.Location;
-            foreach (string key in new[] { @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\chrome.exe", @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\App Paths\chrome.exe" })
+            foreach (string key in _appPathsKeys)
                 SetValues(Registry.LocalMachine, key, "", exePath);
 
             Assert.Equal("1.0.0.0", ChromeFuncs.GetChromeInfo());
             Assert.Equal(exePath, ChromeFuncs.GetChromeInfo("ExePath"));
             Assert.Equal("invalid parameter", ChromeFuncs.GetChromeInfo("size"));
 
-            foreach (string key in new[] { @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\chrome.exe", @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\App Paths\chrome.exe" })
+            foreach (string key in _appPathsKeys)
                 SetValues(Registry.LocalMachine, key, "", Path.Combine(Path.GetTempPath(), "missing", "chrome.exe"));
             Assert.Equal("not installed", ChromeFuncs.GetChromeInfo("exepath"));
         }
