@@ -2322,7 +2322,7 @@ namespace Alnenix.SecureLockdown.Utilities
                 }
 
                 // Deal with Startup Homepages
-                if (startupHomepages && _startupPages.Count > 0)
+                if (startupHomepages && _startupPages != null && _startupPages.Count > 0)
                 {
                     JArray jarr = new JArray(_startupPages.ToArray());
 
@@ -2335,6 +2335,10 @@ namespace Alnenix.SecureLockdown.Utilities
                                 new JProperty("restore_on_startup", 4),
                                 new JProperty("startup_urls", new JArray(jarr))
                             );
+                    }
+                    else if (item["session"]["startup_urls"] == null)
+                    {
+                        item["session"]["startup_urls"] = jarr;
                     }
                     else
                     {

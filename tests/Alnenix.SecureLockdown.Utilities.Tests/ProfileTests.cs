@@ -107,8 +107,17 @@ namespace Alnenix.SecureLockdown.Utilities.Tests
         public void PreferencesGetTheHomepageAndStartupPages()
         {
             string preferences = Path.Combine(_defaultProfilePath, "Preferences");
-            WriteFile(preferences, "{\"session\":{\"restore_on_startup\":4,\"startup_urls\":[\"https://old.example/\"]}}");
+            WriteFile(preferences, "{\"session\":{\"event_log\":[]}}");
             SetOptions("EnableHomepageURLs", 1);
+            SetValues(Registry.CurrentUser, OptsKey + "\\HomepageURLs", "MainHomepageURL", "https://home.example/", "URLCount", 0);
+            new ChromeFuncs().SetChromePreferences();
+            Assert.Equal("https://home.example/", (string)JObject.Parse(File.ReadAllText(preferences))["homepage"]);
+
+            SetValues(Registry.CurrentUser, OptsKey + "\\HomepageURLs", "URLCount", 1, "1", "https://a.example/");
+            new ChromeFuncs().SetChromePreferences();
+            Assert.Equal(new[] { "https://a.example/" }, JObject.Parse(File.ReadAllText(preferences))["session"]["startup_urls"].Values<string>());
+
+            WriteFile(preferences, "{\"session\":{\"restore_on_startup\":4,\"startup_urls\":[\"https://old.example/\"]}}");
             SetValues(Registry.CurrentUser, OptsKey + "\\HomepageURLs", "MainHomepageURL", "https://home.example/", "URLCount", 2, "1", "https://a.example/", "2", "https://b.example/");
 
             new ChromeFuncs().SetChromePreferences();
