@@ -941,7 +941,11 @@ namespace Alnenix.SecureLockdown.Utilities
             // URLCount must be stored as a DWORD, since the value is unboxed straight to int.
             int numURLs = (int)regkey.GetValue("URLCount", 0);
             
-            if (numURLs == 0) return 0;
+            if (numURLs == 0)
+            {
+                regkey.Close();
+                return 0;
+            }
 
             try
             {
@@ -971,9 +975,13 @@ namespace Alnenix.SecureLockdown.Utilities
                 polFile.LoadFile(_lgpPath);
                 polFile.SaveFile(_lgpPath);
             }
-            catch { return 0; }
-
-            regkey.Close();
+            catch (Exception e)
+            {
+                eventLog.Source = "Secure Lockdown";
+                eventLog.WriteEntry("Could not apply Chrome allowed URLs to the Registry.pol file: " + e.Message, EventLogEntryType.Error, 0x779);
+                return 0;
+            }
+            finally { regkey.Close(); }
 
             return numURLs;
         }
@@ -992,6 +1000,7 @@ namespace Alnenix.SecureLockdown.Utilities
 
             RegistryKey regkey = Registry.CurrentUser.OpenSubKey(reg_AllowedURLs);
             int numURLs = (int)regkey.GetValue("URLCount", 0);
+            regkey.Close();
             
             if (numURLs == 0)
                 return 0;
@@ -1013,9 +1022,12 @@ namespace Alnenix.SecureLockdown.Utilities
                 
                 polFile.SaveFile(_lgpPath);
             }
-            catch { return 0; }
-
-            regkey.Close();
+            catch (Exception e)
+            {
+                eventLog.Source = "Secure Lockdown";
+                eventLog.WriteEntry("Could not delete Chrome allowed URLs from the Registry.pol file: " + e.Message, EventLogEntryType.Error, 0x77a);
+                return 0;
+            }
 
             return numURLs;
         }
@@ -1811,7 +1823,7 @@ namespace Alnenix.SecureLockdown.Utilities
                         return chromeProfileName;
                     }
                     
-                    if (!String.IsNullOrEmpty(appListRoot.app_list.profile))        // OLD
+                    if (appListRoot.app_list != null && !String.IsNullOrEmpty(appListRoot.app_list.profile))        // OLD
                     {
                         chromeProfileName = appListRoot.app_list.profile;
                         return chromeProfileName;
@@ -1966,9 +1978,8 @@ namespace Alnenix.SecureLockdown.Utilities
                         catch (Exception e)
                         {
                             elog.WriteEntry("Manifest file doesn't physically exist yet. Chrome probably hasn't loaded the new extensions yet: " + e.Message, EventLogEntryType.Error, 0x4a6);
-                            // A manifest that fails to read ends the whole loop, not just this
-                            // entry, so the manifests after it are not listed.
-                            break;
+                            // A manifest that fails to read skips only this entry.
+                            continue;
                         }
 
                         string name = string.Empty;
@@ -1998,7 +2009,7 @@ namespace Alnenix.SecureLockdown.Utilities
                                     jsonObj = Regex.Replace(jsonObj, jsonStrDesc, jsonStrDesc, RegexOptions.IgnoreCase);
                                     chromeAppTitle = JObject.Parse(jsonObj);
                                 }
-                                catch { break; }
+                                catch { chromeAppTitle = new JObject(); }
 
                                 //Check name
                                 try
