@@ -491,8 +491,6 @@ namespace Alnenix.SecureLockdown.Utilities
 
             polFile.LoadFile(_lgpPath);
 
-            int count = 0;
-
             // The list is one string split on '|', so no entry may itself contain a '|'.
             string[] blackListURLs = ("file:///C:/|" +
                                       "file:///A:/|" +
@@ -584,18 +582,16 @@ namespace Alnenix.SecureLockdown.Utilities
             // Any state other than "enable" deletes the entries.
             if (state == "enable")
             {
-                for (int i = 0; i < (int)blackListURLs.Length; i++)
+                for (int i = 0; i < blackListURLs.Length; i++)
                 {
                     polFile.SetStringValue(strRegPolKeyBlackList, (i + 1).ToString(), blackListURLs[i]);
-                    count++;
                 }
             }
             else
             {
-                for (int i = 0; i < (int)blackListURLs.Length; i++)
+                for (int i = 0; i < blackListURLs.Length; i++)
                 {
                     polFile.DeleteValue(strRegPolKeyBlackList, (i + 1).ToString());
-                    count++;
                 }
             }
 
@@ -603,8 +599,7 @@ namespace Alnenix.SecureLockdown.Utilities
             polFile.SaveFile(_lgpPath);
             #endregion
 
-            // Returns the list length rather than count, but both loops run over the whole list so
-            // the two are equal. The caller starts its own numbering after this value.
+            // The caller starts its own numbering after the list length.
             return blackListURLs.Length;
         }
 
@@ -1328,9 +1323,7 @@ namespace Alnenix.SecureLockdown.Utilities
                 // the same order used elsewhere in this class.
                 PolFile polFile2 = new PolFile();
                 string currValue = string.Empty;
-                int regValueCounter;
-
-                regValueCounter = 0;
+                int regValueCounter = 0;
                 for (; regValueCounter < extensions.Count; regValueCounter++)
                 {
                     currValue = extensions[regValueCounter].Extension + ";" + extensions[regValueCounter].URL;
@@ -1384,9 +1377,7 @@ namespace Alnenix.SecureLockdown.Utilities
 
         private bool extensionExistsInRegistry(string val)
         {
-            List<PolEntry> extensions = new List<PolEntry>();
-            
-            extensions = GetChromeExtensionsListFromRegistry();
+            List<PolEntry> extensions = GetChromeExtensionsListFromRegistry();
             if (extensions != null)
             {
                 int cnt = extensions.Count;
@@ -1495,7 +1486,6 @@ namespace Alnenix.SecureLockdown.Utilities
                     if (!validateLGPFiles()) return;
 
                     PolFile polFile5 = new PolFile();
-                    string prefValue = string.Empty;
                     string startupPage = string.Empty;
 
                     // Kiosk & Noed users should start with all the pages upon first startup
@@ -1766,7 +1756,6 @@ namespace Alnenix.SecureLockdown.Utilities
             if (General.IsHKCURegkeyExist(regPath))
             {
                 int numUrls = General.GetRegVal<int>(regPath, "URLCount");
-                int counter = 0;
 
                 if (numUrls > 0)
                 {
@@ -1782,7 +1771,6 @@ namespace Alnenix.SecureLockdown.Utilities
                             if (currVal != "")
                             {
                                 strUrlList.Add(currVal);
-                                counter++;
                             }
                         }
                     }
@@ -1889,14 +1877,13 @@ namespace Alnenix.SecureLockdown.Utilities
             {
                 try
                 {
-                    var chromeExtDirs = new List<string>();
-                    chromeExtDirs = getChromeAppFolders(chromeUsrDataPath);
+                    var chromeExtDirs = getChromeAppFolders(chromeUsrDataPath);
 
                     if (chromeExtDirs.Count > 0)
                     {
                         for (int i = 0; i < chromeExtDirs.Count; i++)
                         {
-                            var files = new DirectoryInfo(chromeExtDirs[i].ToString()).GetFiles("manifest.json", SearchOption.AllDirectories);
+                            var files = new DirectoryInfo(chromeExtDirs[i]).GetFiles("manifest.json", SearchOption.AllDirectories);
 
                             List<ChromeAppManifestFiles> newSortedList = new List<ChromeAppManifestFiles>();
 
@@ -1905,7 +1892,7 @@ namespace Alnenix.SecureLockdown.Utilities
                                 newSortedList.Add(
                                     new ChromeAppManifestFiles() 
                                     { 
-                                        ExtID = new DirectoryInfo(chromeExtDirs[i].ToString()).Name,
+                                        ExtID = new DirectoryInfo(chromeExtDirs[i]).Name,
                                         ProfileName = chromeCurrProfileName, 
                                         FolderPath = files[j].FullName, 
                                         CreatedDate = files[j].CreationTime
@@ -2133,7 +2120,6 @@ namespace Alnenix.SecureLockdown.Utilities
             if (General.IsHKCURegkeyExist(registryInsetPath))
             {
                 int numExts = General.GetRegVal<int>(registryInsetPath, "ExtCount");
-                int counter = 0;
                 
                 if (numExts > 0)
                 {
@@ -2184,8 +2170,6 @@ namespace Alnenix.SecureLockdown.Utilities
                                     // Custom extensions/apps (plus anything else added to the registry)
                                     currChromeSavedExtensions.Add(new PolEntry { Name = name, Extension = ext, URL = url });
                                 }
-
-                                counter++;
                             }
                         }
                     }
@@ -2203,7 +2187,7 @@ namespace Alnenix.SecureLockdown.Utilities
         {
             if (value.Length != 32)
                 return false;
-            else if (!System.Text.RegularExpressions.Regex.IsMatch(value, @"^[a-zA-Z]+$"))
+            else if (!Regex.IsMatch(value, @"^[a-zA-Z]+$"))
                 return false;
             else
                 return true;
