@@ -1163,8 +1163,7 @@ namespace Alnenix.SecureLockdown.Utilities
         public bool SetChromeExtensionsAndApps(bool bypassIgnore)
         {
             string regPath = "Software\\Policies\\Google\\Chrome\\ExtensionInstallForcelist";
-            string regPath2 = ("Software\\Alnenix\\" + _AppName + "\\ChromeLockdownOpts");
-            string regPath3 = ("Software\\Alnenix\\" + _AppName + "\\PlayBoxOpts");
+            string regChromeOptsKey = ("Software\\Alnenix\\" + _AppName + "\\ChromeLockdownOpts");
             bool returnVal = false;
 
             if (!validateLGPFiles()) return returnVal;
@@ -1201,7 +1200,7 @@ namespace Alnenix.SecureLockdown.Utilities
 
             // The startup app takes the slot after the last extension, so with 4 extensions it
             // becomes entry "5".
-            if (General.GetRegVal<bool>(regPath2, "StartupAppSave"))
+            if (General.GetRegVal<bool>(regChromeOptsKey, "StartupAppSave"))
             {
                 string tempStr = getChromeStartupAppGPOString();
                 if (tempStr != string.Empty)
@@ -1238,8 +1237,8 @@ namespace Alnenix.SecureLockdown.Utilities
             {
                 if (!validateLGPFiles()) return returnVal;
 
-                PolFile polFile1 = new PolFile();
-                polFile1.LoadFile(_lgpPath);
+                PolFile polFile = new PolFile();
+                polFile.LoadFile(_lgpPath);
 
                 int currChromeExtCount = getGPListCount(regPathGPOExtensions);
 
@@ -1252,7 +1251,7 @@ namespace Alnenix.SecureLockdown.Utilities
                             #region Delete saved extensions
                             try
                             {
-                                polFile1.DeleteValue(regPathGPOExtensions, (i + 1).ToString());
+                                polFile.DeleteValue(regPathGPOExtensions, (i + 1).ToString());
                                 returnVal = true;
                             }
                             catch (Exception e)
@@ -1270,9 +1269,9 @@ namespace Alnenix.SecureLockdown.Utilities
                             {
                                 // The check is a substring match on the "id;url" value, so an ID
                                 // that appears anywhere in the value counts as present.
-                                if (!extensionExistsInRegistry(polFile1.GetStringValue(regPathGPOExtensions, (i + 1).ToString())))
+                                if (!extensionExistsInRegistry(polFile.GetStringValue(regPathGPOExtensions, (i + 1).ToString())))
                                 {
-                                    polFile1.DeleteValue(regPathGPOExtensions, (i + 1).ToString());
+                                    polFile.DeleteValue(regPathGPOExtensions, (i + 1).ToString());
                                     returnVal = true;
                                 }
                             }
@@ -1298,7 +1297,7 @@ namespace Alnenix.SecureLockdown.Utilities
                     }
 
                     if (returnVal)
-                        polFile1.SaveFile(_lgpPath);
+                        polFile.SaveFile(_lgpPath);
                 }
             }
             catch (Exception e)
@@ -1321,13 +1320,13 @@ namespace Alnenix.SecureLockdown.Utilities
             {
                 // The new list is written onto a fresh PolFile and then merged by load and save,
                 // the same order used elsewhere in this class.
-                PolFile polFile2 = new PolFile();
+                PolFile polFile = new PolFile();
                 string currValue = string.Empty;
                 int regValueCounter = 0;
                 for (; regValueCounter < extensions.Count; regValueCounter++)
                 {
                     currValue = extensions[regValueCounter].Extension + ";" + extensions[regValueCounter].URL;
-                    polFile2.SetStringValue(regPathGPOExtensions, (regValueCounter + 1).ToString(), currValue);
+                    polFile.SetStringValue(regPathGPOExtensions, (regValueCounter + 1).ToString(), currValue);
                     returnVal = true;
                 }
 
@@ -1335,15 +1334,15 @@ namespace Alnenix.SecureLockdown.Utilities
                 string tempStr = getChromeStartupAppGPOString();
                 if (tempStr != string.Empty)
                 {
-                    polFile2.SetStringValue(regPathGPOExtensions, (regValueCounter + 1).ToString(), tempStr);
+                    polFile.SetStringValue(regPathGPOExtensions, (regValueCounter + 1).ToString(), tempStr);
                     returnVal = true;
                 }
 
                 // Save registry value
                 if (returnVal)
                 {
-                    polFile2.LoadFile(_lgpPath);
-                    polFile2.SaveFile(_lgpPath);
+                    polFile.LoadFile(_lgpPath);
+                    polFile.SaveFile(_lgpPath);
                 }
             }
             catch (Exception e)
@@ -1439,8 +1438,8 @@ namespace Alnenix.SecureLockdown.Utilities
             {
                 if (!validateLGPFiles()) return;
 
-                PolFile polFile4 = new PolFile();
-                polFile4.LoadFile(_lgpPath);
+                PolFile polFile = new PolFile();
+                polFile.LoadFile(_lgpPath);
                 // Entries "1" to the count are deleted, which assumes they are numbered with no
                 // gaps.
                 int cnt = getGPListCount(_regPolChromeRestoreOnStartupURLs);
@@ -1448,11 +1447,11 @@ namespace Alnenix.SecureLockdown.Utilities
                 if (cnt > 0)
                 {
                     for (int i = 0; i < cnt; i++)
-                        polFile4.DeleteValue(_regPolChromeRestoreOnStartupURLs, (i + 1).ToString());
+                        polFile.DeleteValue(_regPolChromeRestoreOnStartupURLs, (i + 1).ToString());
                 }
                 
-                polFile4.DeleteValue(_regPolKeySuiteChromePref, "RestoreOnStartup");
-                polFile4.SaveFile(_lgpPath);
+                polFile.DeleteValue(_regPolKeySuiteChromePref, "RestoreOnStartup");
+                polFile.SaveFile(_lgpPath);
 
                 // For "disable" the method ends here, once the entries are removed.
                 if (enableOrDisable == "disable") return;
@@ -1485,22 +1484,22 @@ namespace Alnenix.SecureLockdown.Utilities
                 {
                     if (!validateLGPFiles()) return;
 
-                    PolFile polFile5 = new PolFile();
+                    PolFile polFile = new PolFile();
                     string startupPage = string.Empty;
 
                     // Kiosk & Noed users should start with all the pages upon first startup
                     for (int i = 0; i < numURLs; i++)
                     {
                         startupPage = regkey.GetValue((i + 1).ToString()).ToString();
-                        polFile5.SetStringValue(_regPolChromeRestoreOnStartupURLs, (i + 1).ToString(), startupPage);
+                        polFile.SetStringValue(_regPolChromeRestoreOnStartupURLs, (i + 1).ToString(), startupPage);
                     }
 
                     numURLs++;
                     // RestoreOnStartup 4 tells Chrome to open the RestoreOnStartupURLs list at
                     // startup.
-                    polFile5.SetDWORDValue(_regPolKeySuiteChromePref, "RestoreOnStartup", 4);
-                    polFile5.LoadFile(_lgpPath);
-                    polFile5.SaveFile(_lgpPath);
+                    polFile.SetDWORDValue(_regPolKeySuiteChromePref, "RestoreOnStartup", 4);
+                    polFile.LoadFile(_lgpPath);
+                    polFile.SaveFile(_lgpPath);
                 }
                 catch (Exception e)
                 {
@@ -1558,24 +1557,24 @@ namespace Alnenix.SecureLockdown.Utilities
         /// <returns></returns>
         private string setChromeDownloadsPath(string state)
         {
-            string _currWindowsUserName = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            string downloadsPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             
-            _currWindowsUserName = Path.Combine(_currWindowsUserName, "Alnenix\\" + _AppName + "\\ChromeDownloads");
+            downloadsPath = Path.Combine(downloadsPath, "Alnenix\\" + _AppName + "\\ChromeDownloads");
 
             if (state == "create" || state != "delete")
-                if (!Directory.Exists(_currWindowsUserName))
-                    Directory.CreateDirectory(_currWindowsUserName);
+                if (!Directory.Exists(downloadsPath))
+                    Directory.CreateDirectory(downloadsPath);
 
             if (state == "delete")
-                if (Directory.Exists(_currWindowsUserName))
+                if (Directory.Exists(downloadsPath))
                 {
-                    Directory.Delete(_currWindowsUserName, true);
+                    Directory.Delete(downloadsPath, true);
                     // After a delete, the returned path has "Alnenix\<edition>" added onto the
                     // removed folder's path. The only caller that uses the result passes "create".
-                    _currWindowsUserName = Path.Combine(_currWindowsUserName, "Alnenix\\" + _AppName);
+                    downloadsPath = Path.Combine(downloadsPath, "Alnenix\\" + _AppName);
                 }
 
-            return _currWindowsUserName;
+            return downloadsPath;
         }
         #endregion
 
